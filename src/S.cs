@@ -1,0 +1,17 @@
+using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Shell;
+namespace HookshotBuilder;
+
+enum S
+{
+    Subtitle, GameFiles, Nup, Folders, DropHint, SaveTo,
+    Build, Browse,
+    Needs, Free, Checking, VersionOk, VersionBad, ToolsMissing, PythonMissing,
+    Building, Patience, Elapsed, Read, Lift, Compile, Finish,
+    ShowDetails, HideDetails, Cancel, Back, OpenFolder,
+    Play,
+    Ready, BuiltIn, Stopped, Cancelled, CancelledNote, CloseQuestion,
+    LanguageLabel, Download, Updating, UpdateFailed,
+}
