@@ -33,10 +33,17 @@ public partial class App : Application
 
         // The headless CLI (`--cli ...`) runs the same build pipeline without a window.
         if (e.Args.Length > 0 && e.Args[0] == "--cli")
+        {
+            // A windowed program has no console of its own: write to the one it was started from.
+            AttachConsole(-1);
             Environment.Exit(HeadlessCli.Run(e.Args[1..]));
+        }
         else
             base.OnStartup(e);
     }
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll")]
+    static extern bool AttachConsole(int processId);
 }
 
 /// <summary>Minimal build-configuration reader.</summary>

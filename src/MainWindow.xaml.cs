@@ -1347,7 +1347,7 @@ public partial class MainWindow : Window
         OpenButton.Content = T(S.OpenFolder);
         PlayText.Text = T(S.Play);
         // The log toggle keeps its state and only gets the matching text.
-        ShowLog.Content = T(ShowLog.IsChecked == true ? S.HideLog : S.ShowLog);
+        ShowLog.Content = T(ShowLog.IsChecked == true ? S.HideDetails : S.ShowDetails);
     }
 
     // --- 3) build and follow ---
@@ -1796,7 +1796,7 @@ public partial class MainWindow : Window
         var show = ShowLog.IsChecked == true;
         Log.Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         StepCard.Visibility = show ? Visibility.Collapsed : Visibility.Visible;
-        ShowLog.Content = T(show ? S.HideLog : S.ShowLog);
+        ShowLog.Content = T(show ? S.HideDetails : S.ShowDetails);
         if (show) { Log.Text = log.ToString(); Log.ScrollToEnd(); }
     }
 
@@ -1859,7 +1859,7 @@ public partial class MainWindow : Window
     {
         if (!Storage.KeepBuildFiles)
         {
-            var left = await Task.Run(() => Storage.Free(buildDirsOnly: true));
+            var left = await Task.Run(() => Storage.Free(afterBuild: true));
             // Storage.Free returns the bytes it could not delete; 100 MiB or more of them is
             // logged.
             if (left >= 100 * 1048576L)
@@ -1874,7 +1874,7 @@ public partial class MainWindow : Window
         FreeButton.Content = "Freeing…";
         // Frees everything reusable, not only the build folders, then measures again. The leftover
         // note is appended after ShowStorageUse has rewritten the text, so it stays.
-        var left = await Task.Run(() => Storage.Free(buildDirsOnly: false));
+        var left = await Task.Run(() => Storage.Free(afterBuild: false));
         await ShowStorageUse();
         if (left >= 100 * 1048576L)
             StorageNote.Text += " (" + Storage.Gb(left) + " could not be deleted: a file is in use. Close the game and the builder, and delete the folder's contents by hand.)";
