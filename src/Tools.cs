@@ -13,7 +13,7 @@ namespace HookshotBuilder;
 internal sealed record Tools(string Root, string Python, string[]? PythonArgs, string? Version)
 {
     /// <summary>The interpreter that ships in the tools folder.</summary>
-    public const string BundledPython = "python/python.exe";
+    const string BundledPython = "python/python.exe";
 
     public static Tools? Find()
     {
