@@ -17,8 +17,14 @@ public class HeadlessCliTests
     {
         using var box = new Sandbox();
         box.WithTools();
-        var (romfs, exefs) = box.Source();
-        var (code, output, _) = Cli("--romfs", romfs, "--exefs", exefs, "--out", box.In("game"), "--no-prepare-shaders");
+        box.Source();
+        // Relative paths are read from the folder the command runs in, not the tools' folder.
+        var here = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = box.Dir;
+        int code;
+        string output;
+        try { (code, output, _) = Cli("--romfs", "src/romfs", "--exefs", "src/exefs", "--out", "game", "--no-prepare-shaders"); }
+        finally { Environment.CurrentDirectory = here; }
         Assert.Equal(0, code);
         Assert.Contains("@@done " + box.In("game"), output);
         Assert.True(File.Exists(box.In("game", "bin", Finder.GameExeNames[0])));
