@@ -72,7 +72,8 @@ internal static class Strings
     /// language. Inserting or moving an entry means making the same change in every array. The {0}
     /// and {1} placeholders must survive translation. If the text is filled with string.Format, a
     /// translation that drops {1} silently loses the number, and one that adds {2} throws
-    /// FormatException.
+    /// FormatException. The other arrays end at index 34, the language label; for the update lines
+    /// after it, MainWindow.T shows the English text.
     /// </summary>
     private static readonly string[] En = { "Turns your own copy of Ocarina of Time into a game folder you can start on PC.", "Game files", ".nup file", "romfs and exefs",
         "You can also drop a file or folder onto this window.", "Save the game to", "Build", "Browse",
