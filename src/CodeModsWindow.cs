@@ -28,9 +28,9 @@ internal static partial class CodeMods
         w.TryFindResource(key) as Brush ?? fallback;
 
     /// <summary>Opens the code-mod window. Null when it was closed without building; otherwise
-    /// whether the game should be built now, and whether the code mods are to be applied (the
-    /// folder's switch after the click: ticked applies them, which costs the time in RebuildAbout).</summary>
-    public static (bool Build, bool CodeMods)? Show(Window owner, List<Mod>? mods, string folder, bool canRebuild)
+    /// whether the code mods are to be applied (the folder's switch after the click: ticked applies
+    /// them, which costs the time in RebuildAbout), and whether the game should be built now.</summary>
+    public static (bool CodeMods, bool Build)? Show(Window owner, List<Mod>? mods, string folder, bool canRebuild)
     {
         Brush soft = Res(owner, "InkSoft", Brushes.LightGray), warn = Res(owner, "Warn", Brushes.Orange);
         var win = new Window
@@ -78,7 +78,7 @@ internal static partial class CodeMods
         bool on = IsOn(folder);
         var tick = new CheckBox { Content = "Apply the code mods of this folder when the game is built", IsChecked = on,
             Foreground = Res(owner, "Ink", Brushes.White), Margin = new Thickness(0, 16, 0, 0) };
-        (bool Build, bool CodeMods)? result = null;
+        (bool CodeMods, bool Build)? result = null;
         // Without canRebuild the checkbox and the rebuild button are never added, so result can
         // only stay null.
         if (canRebuild)

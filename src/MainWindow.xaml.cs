@@ -1469,13 +1469,13 @@ public partial class MainWindow : Window
         if (tools == null) { MessageBox.Show(this, "The build tools are not in HeyListen's folder.", "KAIROS"); return; }
         var mods = await CodeMods.List(tools, launchFolder);
         var choice = CodeMods.Show(this, mods, launchFolder, true);
-        // A cancelled dialog, or a choice whose second item is false, does nothing; otherwise the
-        // first item picks on or off for the rebuild.
-        if (choice is not { } c || !c.Item2) return;
+        // A cancelled dialog, or a choice not to build, does nothing; otherwise the code mods
+        // choice picks on or off for the rebuild.
+        if (choice is not { } c || !c.Build) return;
         BeginUpdate(launchFolder, null);
         VersionChip.Visibility = Visibility.Collapsed;
-        BuildTitle.Text = c.Item1 ? "Rebuilding with code mods" : "Rebuilding without code mods";
-        UpdateBuild(tools, launchFolder, c.Item1 ? "on" : "off");
+        BuildTitle.Text = c.CodeMods ? "Rebuilding with code mods" : "Rebuilding without code mods";
+        UpdateBuild(tools, launchFolder, c.CodeMods ? "on" : "off");
     }
 
     /// <summary>Ticking DLSS asks for NVIDIA's license first; without a yes the tick goes.</summary>
