@@ -1027,10 +1027,10 @@ public partial class MainWindow : Window
             inner.Margin = new Thickness(0, 0, 12, 0);
             // A failed check shows its reason under the name, except a version mismatch (a reason
             // starting with This is build), which only the chip reports.
-            if (checks.TryGetValue(d.Path, out var bad) && bad is { ok: false } badCheck && !badCheck.reason.StartsWith("This is build"))
+            if (checks.TryGetValue(d.Path, out var check) && check is { ok: false } failed && !failed.reason.StartsWith("This is build"))
                 inner.Children.Add(new TextBlock
                 {
-                    Text = badCheck.reason, Style = (Style)FindResource("Faint"), TextWrapping = TextWrapping.Wrap,
+                    Text = failed.reason, Style = (Style)FindResource("Faint"), TextWrapping = TextWrapping.Wrap,
                     Foreground = (Brush)FindResource("Bad"), Margin = new Thickness(0, 4, 0, 0)
                 });
 
@@ -1089,7 +1089,7 @@ public partial class MainWindow : Window
             Child = new TextBlock { Text = text, FontSize = 12, Foreground = (Brush)FindResource(color),
                 				VerticalAlignment = VerticalAlignment.Center } };
         // Any failed check has its reason as the tooltip; a passed one gets the soft green fill.
-        if (checkValue is { ok: false } bad2) border.ToolTip = bad2.reason;
+        if (checkValue is { ok: false } failed) border.ToolTip = failed.reason;
         if (checkValue is { ok: true }) border.Background = (Brush)FindResource("GoSoft");
         return border;
     }
@@ -1713,7 +1713,7 @@ public partial class MainWindow : Window
         if (runner == null) return;
         // Updates end the note by saying the current game stays as it is; fresh builds say the PC
         // stays usable.
-        var were = updating ? ". Your current game stays as it is until the new one is complete." : " · your PC stays usable";
+        var tail = updating ? ". Your current game stays as it is until the new one is complete." : " · your PC stays usable";
         if (current == "compile")
         {
             // The tools' own estimate wins. Otherwise, past 3% done, it is elapsed ÷ done × (1 −
@@ -1724,12 +1724,12 @@ public partial class MainWindow : Window
                 : "Estimating…";
             // Compile time so far shows as m:ss; outside compile, the shader stage gets
             // ShaderStep's note and other stages a general one.
-            BuildNote.Text = $"Compiling {Clock(compileClock.Elapsed)} · {left}{were}";
+            BuildNote.Text = $"Compiling {Clock(compileClock.Elapsed)} · {left}{tail}";
         }
         else if (current == "shaders" && shadersClock.IsRunning)
-            BuildNote.Text = ShaderStep.Note(shadersClock.Elapsed.TotalSeconds, shadersFraction, were);
+            BuildNote.Text = ShaderStep.Note(shadersClock.Elapsed.TotalSeconds, shadersFraction, tail);
         else
-            BuildNote.Text = (updating ? "Working…" : "Usually about 45 minutes") + were;
+            BuildNote.Text = (updating ? "Working…" : "Usually about 45 minutes") + tail;
     }
 
     /// <summary>
@@ -2112,20 +2112,20 @@ public partial class MainWindow : Window
         if (rows.TryGetValue("download", out var row)) { row.Done(); row.Small("Build tools checked"); }
         // The options chosen for this run, else the saved ones when asked for, else what the
         // game folder already has.
-        bool? restDlss = PendingDlss, restFsr = PendingFsr;
-        if (restDlss == null && UseSavedTicks && BuilderSettings.Load(SettingsPath) is { } last)
-            (restDlss, restFsr) = (last.Dlss, last.Fsr);
+        bool? chosenDlss = PendingDlss, chosenFsr = PendingFsr;
+        if (chosenDlss == null && UseSavedTicks && BuilderSettings.Load(SettingsPath) is { } last)
+            (chosenDlss, chosenFsr) = (last.Dlss, last.Fsr);
         // Cleared at once, so a later update does not reuse this run's choices.
         PendingDlss = PendingFsr = null;
         // With no choice, DLSS stays on only when the game already has it and the SDK license file
         // sits in the SDK folder.
-        var dlss = restDlss ?? ((GameFeatures.HasDlss(folder) || File.Exists(Path.Combine(folder, "ngx", "nvngx_dlss.dll")))
+        var dlss = chosenDlss ?? ((GameFeatures.HasDlss(folder) || File.Exists(Path.Combine(folder, "ngx", "nvngx_dlss.dll")))
                                 && File.Exists(Path.Combine(Storage.NgxSdk, "LICENSE.txt")));
         var args = new List<string> { "--update", folder };
         // FSR chosen on gives FsrArgs and chosen off gives --no-fsr; with no choice, a game that
         // has the FSR license file keeps FSR by fetching the runtime again.
-        if (restFsr == true) args.AddRange(FsrArgs);
-        else if (restFsr == false) args.Add("--no-fsr");
+        if (chosenFsr == true) args.AddRange(FsrArgs);
+        else if (chosenFsr == false) args.Add("--no-fsr");
         else if (File.Exists(Path.Combine(folder, "LICENSE-AMD-FSR-SDK.md")))
             args.AddRange(new[] { "--fetch-fsr-runtime", "--accept-amd-license" });
         // Code mods are passed only when the launcher's mods dialog asked for them.
