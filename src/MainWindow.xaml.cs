@@ -868,12 +868,11 @@ public partial class MainWindow : Window
     {
         // The 88-pixel bar moves from -88 to 208, from fully hidden left of the 208-pixel track to
         // fully past its right end, easing in and out on each 1.2-second pass.
-        var eased = new SineEase { EasingMode = EasingMode.EaseInOut };
         Sweep.BeginAnimation(TranslateTransform.XProperty,
             new DoubleAnimation(-88, 208, TimeSpan.FromSeconds(1.2))
             {
                 RepeatBehavior = RepeatBehavior.Forever,
-                EasingFunction = eased
+                EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
             });
     }
 
@@ -888,9 +887,9 @@ public partial class MainWindow : Window
             StopSplash();
         };
         Splash.BeginAnimation(OpacityProperty, fade);
-        SplashScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleXProperty,
+        SplashScale.BeginAnimation(ScaleTransform.ScaleXProperty,
             new DoubleAnimation(1.04, TimeSpan.FromMilliseconds(500)));
-        SplashScale.BeginAnimation(System.Windows.Media.ScaleTransform.ScaleYProperty,
+        SplashScale.BeginAnimation(ScaleTransform.ScaleYProperty,
             new DoubleAnimation(1.04, TimeSpan.FromMilliseconds(500)));
         // The main grid fades in and slides up from its XAML offset of 16 to 0, both after 150 ms,
         // overlapping the splash fade.
@@ -980,7 +979,7 @@ public partial class MainWindow : Window
         page.BeginAnimation(OpacityProperty, new DoubleAnimation(1, TimeSpan.FromMilliseconds(250)));
     }
 
-    // --- 1) the source: the .nup files found or picked ---
+    // --- the source: the .nup files found or picked ---
     void FillDumps()
     {
         // Rebuilt from scratch on each change, so check results, the chosen file and the locale
@@ -1143,7 +1142,7 @@ public partial class MainWindow : Window
         Refresh();
     }
 
-    // --- 2) file or folders, the destination ---
+    // --- file or folders, the destination ---
     void Choose(string path)
     {
         // A row click counts as a deliberate pick: the installed game no longer decides the mode,
@@ -1322,10 +1321,10 @@ public partial class MainWindow : Window
                                          driveName, free / 1073741824.0);
             // Under 4 GiB free on the workspace drive, the note turns red and names the free
             // amount.
-            if (free < 4L * 1024 * 1024 * 1024)
+            if (free < Storage.BuildFilesBytes)
             {
-                WorkNote.Text += SetupText($" Auf {drive.TrimEnd('\\')} sind {Storage.Gb(free)} frei.",
-                                           $" {drive.TrimEnd('\\')} has {Storage.Gb(free)} free.");
+                WorkNote.Text += SetupText($" Auf {driveName} sind {Storage.Gb(free)} frei.",
+                                           $" {driveName} has {Storage.Gb(free)} free.");
                 WorkNote.Foreground = (Brush)FindResource("Bad");
             }
         }
@@ -1350,7 +1349,7 @@ public partial class MainWindow : Window
         ShowLog.Content = T(ShowLog.IsChecked == true ? S.HideDetails : S.ShowDetails);
     }
 
-    // --- 3) build and follow ---
+    // --- build and follow ---
 
     /// <summary>The main button: what it does depends on the screen's mode.</summary>
     async void StartBuild(object sender, RoutedEventArgs e)
@@ -1998,7 +1997,7 @@ public partial class MainWindow : Window
         ProblemSteps.Children.Add(new TextBox
         {
             Text = string.Join("\n", lines.Skip(Math.Max(0, lines.Length - 80))), IsReadOnly = true,
-            FontFamily = (System.Windows.Media.FontFamily)FindResource("Mono"), FontSize = 11,
+            FontFamily = (FontFamily)FindResource("Mono"), FontSize = 11,
             Foreground = (Brush)FindResource("InkSoft"), Background = new SolidColorBrush(Color.FromArgb(51, 0, 0, 0)),
             BorderThickness = new Thickness(0), Padding = new Thickness(8), TextWrapping = TextWrapping.NoWrap,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto
