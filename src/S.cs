@@ -1,7 +1,3 @@
-using System.Text.Json;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Shell;
 namespace HookshotBuilder;
 
 enum S
