@@ -250,7 +250,7 @@ static partial class Updater
     // or a server-side 5xx. A 4xx is an answer - the file is not there, or the limit was hit -
     // and repeating it a dozen times helps no one.
     static bool IsTransient(Exception e) =>
-        e is HttpRequestException h ? h.StatusCode == null || (int)h.StatusCode >= 500 : false;
+        e is HttpRequestException h && (h.StatusCode == null || (int)h.StatusCode >= 500);
 
     static string StatusDetail(Exception e) =>
         e is HttpRequestException { StatusCode: { } code } ? $" (HTTP {(int)code})" : "";
